@@ -1,0 +1,8 @@
+namespace FreeZip
+{
+	public enum ZipWriterFileType
+	{
+		Directory								= 0,
+		File									= 1,
+    }
+}
