@@ -64,7 +64,7 @@ namespace FreeZip
 				EnsureDirectoryExists(directory);
 				System.IO.Directory.CreateDirectory(directory);
 			}
-			else if (Method == ZipMethod.None)
+			else if (Method == ZipMethod.Stored)
 			{
 				string filename = Path.Combine(directory, Directory);
 				filename = EnsureWithinDirectory(directory, Path.Combine(filename, Filename));
@@ -124,7 +124,7 @@ namespace FreeZip
 			{
 				return;
 			}
-			if (Method == ZipMethod.None)
+			if (Method == ZipMethod.Stored)
 			{
 				ExtractStoredTo(outputStream);
 			}
@@ -152,7 +152,7 @@ namespace FreeZip
 					return true;
 				}
 
-				if (Method == ZipMethod.None)
+				if (Method == ZipMethod.Stored)
 				{
 					using (MemoryStream output = new MemoryStream())
 					{
@@ -189,7 +189,7 @@ namespace FreeZip
 			{
 				return null;
 			}
-			if (Method == ZipMethod.None)
+			if (Method == ZipMethod.Stored)
 			{
 				using (MemoryStream stream = new MemoryStream())
 				{
