@@ -76,7 +76,7 @@ namespace FreeZip
 
 			while (count > 0) {
 				BeginStream();
-				
+				_maxDiskNumber = Math.Max(_maxDiskNumber, DiskNumber);
 				int writeMax;
 				if (DiskLength == long.MaxValue)
 					writeMax = count;
@@ -87,7 +87,6 @@ namespace FreeZip
 				_position += writeMax;
 				EndStream();
 			}
-            _maxDiskNumber = Math.Max(_maxDiskNumber, DiskNumber);
         }
 
         public int DiskNumber
@@ -100,7 +99,7 @@ namespace FreeZip
                 long pos = _position;
                 int diskNumber = 0;
 
-                while (pos >= _diskLength)
+                while (pos >= _diskLength - (_diskAdjustments.ContainsKey(diskNumber) ? _diskAdjustments[diskNumber] : 0))
                 {
                     if (_diskAdjustments.ContainsKey(diskNumber))
                         pos -= _diskLength - _diskAdjustments[diskNumber];
@@ -121,7 +120,7 @@ namespace FreeZip
                 long pos = _position;
                 int diskNumber = 0;
 
-                while (pos >= _diskLength)
+                while (pos >= _diskLength - (_diskAdjustments.ContainsKey(diskNumber) ? _diskAdjustments[diskNumber] : 0))
                 {
                     if (_diskAdjustments.ContainsKey(diskNumber))
                         pos -= _diskLength - _diskAdjustments[diskNumber];
