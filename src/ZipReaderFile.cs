@@ -237,7 +237,7 @@ namespace FreeZip
 
 					if ((Flags & ZipFlags.Encrypted) == ZipFlags.Encrypted)
 					{
-						Reader.Stream.SetDecrypting(Crc32);
+						Reader.Stream.SetDecrypting((Flags & ZipFlags.UseDataDescriptor) == ZipFlags.UseDataDescriptor ? FileDateTime.Hour << 27 | FileDateTime.Minute << 21 : Crc32);
 					}
 
 					Int32 currentPosition = 0;
@@ -280,6 +280,11 @@ namespace FreeZip
 					Reader.Stream.Read(bytes, 0, 2);
 					int extraLength = BitConverter.ToInt16(bytes, 0);
 					Reader.Stream.Position += filenameLength + extraLength;
+
+					if ((Flags & ZipFlags.Encrypted) == ZipFlags.Encrypted)
+					{
+						Reader.Stream.SetDecrypting((Flags & ZipFlags.UseDataDescriptor) == ZipFlags.UseDataDescriptor ? FileDateTime.Hour << 27 | FileDateTime.Minute << 21 : Crc32);
+					}
 
 					using (DeflateStream deflateStream = new DeflateStream(Reader.Stream, CompressionMode.Decompress))
 					{
