@@ -71,11 +71,12 @@ namespace FreeZip
 				EnsureDirectoryExists(Path.GetDirectoryName(filename));
 				if (File.Exists(filename))
 				{
-					File.SetAttributes(filename, FileAttributes.Normal);
-					if (overwrite)
+					if (!overwrite)
 					{
-						File.Delete(filename);
+						return;
 					}
+					File.SetAttributes(filename, FileAttributes.Normal);
+					File.Delete(filename);
 				}
 				using (Stream output = File.Create(filename))
 				{
@@ -93,11 +94,12 @@ namespace FreeZip
 				EnsureDirectoryExists(Path.GetDirectoryName(filename));
 				if (File.Exists(filename))
 				{
-					File.SetAttributes(filename, FileAttributes.Normal);
-					if (overwrite)
+					if (!overwrite)
 					{
-						File.Delete(filename);
+						return;
 					}
+					File.SetAttributes(filename, FileAttributes.Normal);
+					File.Delete(filename);
 				}
 				using (Stream output = File.Create(filename))
 				{

@@ -45,6 +45,14 @@ namespace FreeZip.Tests
 				Assert.True(file.Test());
 				file.ExtractTo(target, false);
 			}
+			// An existing file is kept unless overwrite is set
+			foreach (ZipReaderFile file in reader.Files.Where(file => file.UncompressedSize > 0))
+			{
+				File.WriteAllText(Path.Combine(target, EntryName(file)), "mine");
+				file.ExtractTo(target, false);
+				Assert.Equal("mine", File.ReadAllText(Path.Combine(target, EntryName(file))));
+				file.ExtractTo(target, true);
+			}
 			foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
 			{
 				Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(target, Path.GetRelativePath(source, file))));
