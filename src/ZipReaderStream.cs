@@ -102,7 +102,7 @@ namespace FreeZip
 			return 0;
 		}
 
-		public override int ReadByte() { byte[] buffer = new byte[1]; this.Read(buffer, 0, 1); return buffer[0]; }
+		public override int ReadByte() { byte[] buffer = new byte[1]; return this.Read(buffer, 0, 1) == 1 ? buffer[0] : -1; }
 		public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
 		public override void WriteByte(byte value) { throw new NotSupportedException(); }
 
