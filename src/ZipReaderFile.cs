@@ -158,14 +158,16 @@ namespace FreeZip
 				{
 					using (MemoryStream output = new MemoryStream())
 					{
-						ExtractStoredTo(null);
+						ExtractStoredTo(output);
+						returnValue = ZipCrypto.Crc(output.ToArray()) == Crc32;
 					}
 				}
 				else if (Method == ZipMethod.Deflate)
 				{
 					using (MemoryStream output = new MemoryStream())
 					{
-						ExtractDeflateTo(null);
+						ExtractDeflateTo(output);
+						returnValue = ZipCrypto.Crc(output.ToArray()) == Crc32;
 					}
 				}
 				else

@@ -68,9 +68,9 @@ namespace FreeZip.Tests
 			string zip = InRoot("bad.zip");
 			using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
 			{
-				foreach (string name in new[] { "odd.txt", "broken.txt", "../evil.txt" })
+				foreach (string name in new[] { "odd.txt", "broken.txt", "../evil.txt", "damaged.txt" })
 				{
-					using (StreamWriter writer = new StreamWriter(archive.CreateEntry(name).Open()))
+					using (StreamWriter writer = new StreamWriter(archive.CreateEntry(name, name == "damaged.txt" ? CompressionLevel.NoCompression : CompressionLevel.Optimal).Open()))
 					{
 						writer.Write("data");
 					}
@@ -79,12 +79,15 @@ namespace FreeZip.Tests
 			byte[] bytes = File.ReadAllBytes(zip);
 			bytes[BitConverter.ToInt32(bytes, bytes.Length - 6) + 10] = (byte)ZipMethod.BZip2;
 			bytes[new ZipReader(zip).Files[1].LocalOffset] = 0;
+			ZipReaderFile damaged = new ZipReader(zip).Files[3];
+			bytes[damaged.LocalOffset + 30 + damaged.Filename.Length + BitConverter.ToInt16(bytes, (int)damaged.LocalOffset + 28)] ^= 0xFF;
 			File.WriteAllBytes(zip, bytes);
 
 			ZipReader reader = new ZipReader(zip);
 			Assert.Equal("Unsupported compression method in ZIP archive.", Assert.Throws<InvalidOperationException>(() => reader.Files[0].ExtractBytes()).Message);
 			Assert.False(reader.Files[1].Test());
 			Assert.True(reader.Files[2].Test());
+			Assert.False(reader.Files[3].Test());
 			Assert.Equal("ZIP entry path lies outside the destination folder.", Assert.Throws<InvalidOperationException>(() => reader.Files[2].ExtractTo(InRoot("out"), true)).Message);
 			Assert.False(File.Exists(InRoot("evil.txt")));
 		}

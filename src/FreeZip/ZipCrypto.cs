@@ -21,7 +21,17 @@ namespace FreeZip
 			}
 		}
 
-		internal static uint UpdateCrc(uint crc, byte value)
+		internal static int Crc(byte[] data)
+		{
+			uint crc = 0xFFFFFFFF;
+			foreach (byte value in data)
+			{
+				crc = UpdateCrc(crc, value);
+			}
+			return (int)~crc;
+		}
+
+		private static uint UpdateCrc(uint crc, byte value)
 		{
 			return CrcTable[(crc ^ value) & 0xFF] ^ (crc >> 8);
 		}

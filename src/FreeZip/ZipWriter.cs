@@ -141,12 +141,7 @@ namespace FreeZip
 			if (file.FileType == ZipWriterFileType.File)
 			{
 				data = File.ReadAllBytes(file.Path);
-				uint crc = 0xFFFFFFFF;
-				foreach (byte value in data)
-				{
-					crc = ZipCrypto.UpdateCrc(crc, value);
-				}
-				file.Crc32 = (int)~crc;
+				file.Crc32 = ZipCrypto.Crc(data);
 				file.UncompressedSize = data.Length;
 				if (file.Method == ZipMethod.Deflate && data.Length > 0)
 				{
