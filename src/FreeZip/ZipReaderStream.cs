@@ -77,7 +77,7 @@ namespace FreeZip
 					break;
 				}
 			}
-			if ((object)_currentDisk != (object)disk)
+			if (_currentDisk != disk)
 			{
 				if (_currentStream != null)
 				{
